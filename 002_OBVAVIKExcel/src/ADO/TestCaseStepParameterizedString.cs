@@ -1,0 +1,15 @@
+using System.Xml.Serialization;
+
+namespace OBVAVIK.Excel.ADO
+{
+    public class TestCaseStepParameterizedString
+    {
+        [XmlAttribute(AttributeName = "isformatted")]
+        public bool Formatted { get; set; } = true;
+
+        private string _value = "";
+
+        [XmlText]
+        public string Value { get; set; } = "";
+    }
+}
