@@ -178,7 +178,9 @@ namespace OBVAVIK.Excel
             // IDs come in input order, not table order, and a null ID contributes an empty entry
             // between commas.
             var ids = string.Join(",", data.Select(x => x.ID));
-            idRow.Cell(2).Value = ids;
+            // SetValue keeps the list as text; assigning Value would read a list such as "11,1,10"
+            // as a date.
+            idRow.Cell(2).SetValue(ids);
             worksheet.Range(idRow.Cell(2), idRow.Cell(headerRow.LastCellUsed().Address.ColumnNumber)).Merge();
         }
 
