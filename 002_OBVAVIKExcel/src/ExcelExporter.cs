@@ -133,8 +133,7 @@ namespace OBVAVIK.Excel
 
             // Output order is each distinct ParentID ascending, then that parent item, its
             // children with IDs ascending, then children without IDs; items whose parent never
-            // appears as an ID still add their children, and items with an ID but no parent appear
-            // only when some other item names them as parent.
+            // appears as an ID still add their children.
             var parentIds = data.Where(x => x.ParentID.HasValue).Select(x => x.ParentID).Distinct().OrderBy(x => x);
             var items = new List<IDataItem>();
             foreach (var id in parentIds)
@@ -143,10 +142,10 @@ namespace OBVAVIK.Excel
                 items.AddRange(data.Where(x => x.ParentID == id && x.ID.HasValue).OrderBy(x => x.ID));
                 items.AddRange(data.Where(x => x.ParentID == id && !x.ID.HasValue));
             }
-            // Items with neither ID nor ParentID go last.
-            items.AddRange(data.Where(x => !x.ParentID.HasValue && !x.ID.HasValue));
+            // Items without a ParentID go last; each item is written only at its first place.
+            items.AddRange(data.Where(x => !x.ParentID.HasValue));
 
-            foreach (var obvavikItem in items)
+            foreach (var obvavikItem in items.Distinct())
             {
                 ProcessDataColumns(worksheet, obvavikItem, rowIndex);
 

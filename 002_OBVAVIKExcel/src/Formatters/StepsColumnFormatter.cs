@@ -32,8 +32,7 @@ namespace OBVAVIK.Excel.Formatters
 
         private bool ContainsFields(IDataItem data)
         {
-            // Throws if Children is null, even though BuildStepsXml checks for null.
-            return data.Children.Any(x => x.Data.Keys.Intersect(STEP_DATA_FIELDS).Any());
+            return data.Children != null && data.Children.Any(x => x.Data.Keys.Intersect(STEP_DATA_FIELDS).Any());
         }
 
         public override void Process(IXLRow row, IDataItem item)
@@ -103,7 +102,7 @@ namespace OBVAVIK.Excel.Formatters
                                 {
                                     // Each StepAction grandchild is added on its own line after
                                     // the step text.
-                                    parameterizedString.Value = AddStepAction(parameterizedString.Value, stepAction.Data["StepAction"].ToString());
+                                    parameterizedString.Value = AddStepAction(parameterizedString.Value, stepAction.Data["StepAction"]?.ToString());
                                 }
                             }
                         }
@@ -114,7 +113,7 @@ namespace OBVAVIK.Excel.Formatters
 
                         testCaseStep.ParameterizedStrings.Add(new TestCaseStepParameterizedString
                         {
-                            Value = obvavikItem.Data.ContainsKey("Expected") ? EncodeStepParagraph(ReplaceStepKeywords(obvavikItem.Data["Expected"].ToString())) : ""
+                            Value = obvavikItem.Data.ContainsKey("Expected") ? EncodeStepParagraph(ReplaceStepKeywords(obvavikItem.Data["Expected"]?.ToString())) : ""
                         });
 
                         testCaseSteps.Steps.Add(testCaseStep);
@@ -147,7 +146,7 @@ namespace OBVAVIK.Excel.Formatters
                             {
                                 if (stepAction.Data.ContainsKey("StepAction"))
                                 {
-                                    parameterizedString.Value = AddStepAction(parameterizedString.Value, stepAction.Data["StepAction"].ToString());
+                                    parameterizedString.Value = AddStepAction(parameterizedString.Value, stepAction.Data["StepAction"]?.ToString());
                                 }
                             }
                         }
@@ -156,7 +155,7 @@ namespace OBVAVIK.Excel.Formatters
 
                         testCaseStep.ParameterizedStrings.Add(new TestCaseStepParameterizedString
                         {
-                            Value = obvavikItem.Data.ContainsKey("Expected") ? EncodeStepParagraph(ReplaceStepKeywords(obvavikItem.Data["Expected"].ToString())) : ""
+                            Value = obvavikItem.Data.ContainsKey("Expected") ? EncodeStepParagraph(ReplaceStepKeywords(obvavikItem.Data["Expected"]?.ToString())) : ""
                         });
 
                         testCaseSteps.Steps.Add(testCaseStep);
@@ -184,9 +183,9 @@ namespace OBVAVIK.Excel.Formatters
                 xmlSerializer.Serialize(xmlWriter, testCaseSteps, noNamespace);
                 var xml = output.ToString();
                 // The serializer escapes the "&" of the hex entities to "&amp;"; undoing that
-                // leaves entities such as "&#x3C;B&#x3E;" in the cell text. Literal ampersands are
-                // unescaped too.
-                return xml.Replace("&amp;", "&");
+                // leaves entities such as "&#x3C;B&#x3E;" in the cell text. Literal ampersands stay
+                // escaped.
+                return xml.Replace("&amp;#x", "&#x");
             }
         }
 
