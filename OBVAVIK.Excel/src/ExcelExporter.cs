@@ -205,10 +205,10 @@ namespace OBVAVIK.Excel
         public static void InsertVbaPart(string outputFilePath)
         {
             // Opened read-only; the template must contain a VbaProjectPart or GetIdOfPart fails.
-            using (var outputDocument = SpreadsheetDocument.Open("Template.xlsm", false))
+            using (var templateDocument = SpreadsheetDocument.Open("Template.xlsm", false))
             {
-                var workbookPart = outputDocument.WorkbookPart;
-                var vbaPart = outputDocument.WorkbookPart.VbaProjectPart;
+                var workbookPart = templateDocument.WorkbookPart;
+                var vbaPart = templateDocument.WorkbookPart.VbaProjectPart;
                 // The id is not reused; a newly added part gets the id "rdl2".
                 var vbaPartId = workbookPart.GetIdOfPart(vbaPart);
 
@@ -217,10 +217,10 @@ namespace OBVAVIK.Excel
                 // writes the whole buffer regardless of position, is used.
                 CopyStream(vbaPart.GetStream(), stream);
 
-                using (var inputDocument = SpreadsheetDocument.Open(outputFilePath, true))
+                using (var outputDocument = SpreadsheetDocument.Open(outputFilePath, true))
                 {
-                    var destPart = inputDocument.WorkbookPart.VbaProjectPart
-                        ?? inputDocument.WorkbookPart.AddNewPart<VbaProjectPart>("rdl2");
+                    var destPart = outputDocument.WorkbookPart.VbaProjectPart
+                        ?? outputDocument.WorkbookPart.AddNewPart<VbaProjectPart>("rdl2");
 
                     var vba = destPart.GetStream();
                     // Writes over the existing part stream from its start.
