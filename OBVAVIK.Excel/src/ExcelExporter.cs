@@ -16,10 +16,6 @@ namespace OBVAVIK.Excel
         /// </summary>
         private const int COL_ORDER_OUTPUT_ROW_INDEX = 1;
         private const int ID_OUTPUT_ROW_INDEX = 2;
-        /// <summary>
-        /// Unused; headers are written to the row indexed by DATA_ROW_INDEX, and data rows start
-        /// one below that.
-        /// </summary>
         private const int HEADER_ROW_INDEX = 4;
         private const int DATA_ROW_INDEX = 5;
         private List<string> _columnNames = new List<string>();
@@ -102,10 +98,8 @@ namespace OBVAVIK.Excel
             foreach (var column in Columns.Where(x => x.ColumnIndex.HasValue).OrderBy(x => x.ColumnIndex))
             {
                 _columnNames.Add(column.ColumnName);
-                // Writes to DATA_ROW_INDEX, which as a one-based row number is sheet row 5, the
-                // same row ProcessData's first item reaches via rowIndex + 1.
-                worksheet.Row(DATA_ROW_INDEX).Cell(columnIndex + 1).Value = column.ColumnName;
-                worksheet.Row(DATA_ROW_INDEX).Cell(columnIndex + 1).Style.Font.SetBold();
+                worksheet.Row(HEADER_ROW_INDEX + 1).Cell(columnIndex + 1).Value = column.ColumnName;
+                worksheet.Row(HEADER_ROW_INDEX + 1).Cell(columnIndex + 1).Style.Font.SetBold();
 
                 columnIndex++;
             }
@@ -113,13 +107,13 @@ namespace OBVAVIK.Excel
             {
                 _columnNames.Add(column.ColumnName);
                 column.SetColumnIndex(columnIndex);
-                worksheet.Row(DATA_ROW_INDEX).Cell(columnIndex + 1).Value = column.ColumnName;
-                worksheet.Row(DATA_ROW_INDEX).Cell(columnIndex + 1).Style.Font.SetBold();
+                worksheet.Row(HEADER_ROW_INDEX + 1).Cell(columnIndex + 1).Value = column.ColumnName;
+                worksheet.Row(HEADER_ROW_INDEX + 1).Cell(columnIndex + 1).Style.Font.SetBold();
 
                 columnIndex++;
             }
 
-            var columnRow = worksheet.Row(DATA_ROW_INDEX);
+            var columnRow = worksheet.Row(HEADER_ROW_INDEX + 1);
             // columnIndex is now the column count, so this spans columns 1 to count, for example 1
             // to 5 with five formatters.
             var headerRange = worksheet.Range(columnRow.FirstCell(), columnRow.Cell(columnIndex));
@@ -154,8 +148,8 @@ namespace OBVAVIK.Excel
 
             var dataStartRow = worksheet.Row(DATA_ROW_INDEX + 1);
             var dataEndRow = worksheet.Row(rowIndex);
-            // Row rowIndex is one past the last written data row because ProcessDataColumns writes
-            // to rowIndex + 1.
+            // Row rowIndex is the last written data row because ProcessDataColumns writes to
+            // rowIndex + 1.
             var dataRange = worksheet.Range(dataStartRow.FirstCell(), dataEndRow.LastCell());
 
             return dataRange;
@@ -163,7 +157,7 @@ namespace OBVAVIK.Excel
 
         private void OutputSummary(IXLWorksheet worksheet, IEnumerable<IDataItem> data)
         {
-            var headerRow = worksheet.Row(DATA_ROW_INDEX);
+            var headerRow = worksheet.Row(HEADER_ROW_INDEX + 1);
             var colOrderRow = worksheet.Row(COL_ORDER_OUTPUT_ROW_INDEX + 1);
             colOrderRow.Cell(1).Value = "Columns:";
             var columns = string.Join(", ", _columnNames);
