@@ -31,9 +31,9 @@ namespace OBVAVIK.Excel.Console
             var content = File.ReadAllText(input);
             // The whole file must be one JSON array of DataItem records. A file holding only null
             // yields a null list.
-            var icItemList = JsonConvert.DeserializeObject<List<DataItem>>(content);
+            var items = JsonConvert.DeserializeObject<List<DataItem>>(content);
             var excel = new ExcelExporter();
-            excel.Export(icItemList,output);
+            excel.Export(items,output);
         }
     }
 }
