@@ -1,5 +1,3 @@
-using OBVAVIK.Excel.Console;
-
 using Newtonsoft.Json;
 
 using System;

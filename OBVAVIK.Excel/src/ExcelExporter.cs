@@ -71,7 +71,7 @@ namespace OBVAVIK.Excel
                 var fullExportRange = worksheet.Range(headerRange.FirstCell(), obvavikTableRange.LastCellUsed());
                 // The table spans the header row to the last used data cell; with no data rows the
                 // range holds only the header.
-                var table = fullExportRange.CreateTable("OBVAVIK Export");
+                fullExportRange.CreateTable("OBVAVIK Export");
 
                 if (macroOutput)
                 {

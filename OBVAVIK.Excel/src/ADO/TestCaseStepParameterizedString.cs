@@ -7,8 +7,6 @@ namespace OBVAVIK.Excel.ADO
         [XmlAttribute(AttributeName = "isformatted")]
         public bool Formatted { get; set; } = true;
 
-        private string _value = "";
-
         [XmlText]
         public string Value { get; set; } = "";
     }

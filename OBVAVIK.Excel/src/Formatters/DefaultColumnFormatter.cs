@@ -32,7 +32,7 @@ namespace OBVAVIK.Excel.Formatters
                 // Picks the first data key contained in the column name, so "Title" matches both
                 // "Title 1" and "Title 2"; key order decides between several matches.
                 var field = input.Data.Keys.Where(x => ColumnName.Contains(x)).FirstOrDefault();
-                if (field != default(string) && ColumnIndex.HasValue)
+                if (field != null && ColumnIndex.HasValue)
                 {
 
                     row.Cell(ColumnIndex.Value + 1).Value = input.Data[field];

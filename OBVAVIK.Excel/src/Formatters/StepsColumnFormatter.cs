@@ -61,7 +61,6 @@ namespace OBVAVIK.Excel.Formatters
             };
 
             var stepIndex = 0;
-            TestCaseStep lastValidationStep = null;
 
             // identify whether transaction is our "validation" step
             var isValidationStep = false;
@@ -119,7 +118,6 @@ namespace OBVAVIK.Excel.Formatters
                         testCaseSteps.Steps.Add(testCaseStep);
                         // Last ends as the highest step id, or stays 0 when there are no steps.
                         testCaseSteps.Last = stepIndex++;
-                        lastValidationStep = testCaseStep;
                     }
 
                     if (obvavikItem.Data.ContainsKey("TransactionAction"))
@@ -160,7 +158,6 @@ namespace OBVAVIK.Excel.Formatters
 
                         testCaseSteps.Steps.Add(testCaseStep);
                         testCaseSteps.Last = stepIndex++;
-                        lastValidationStep = testCaseStep;
                     }
                 }
             }
@@ -205,8 +202,7 @@ namespace OBVAVIK.Excel.Formatters
         private string AddStepAction(string input, string stepAction)
         {
             // The entity-encoded line break is followed by four spaces of indent.
-            input = input + "&#x3C;BR/&#x3E;    " + stepAction;
-            return input;
+            return input + "&#x3C;BR/&#x3E;    " + stepAction;
         }
 
         private string EncodeStepParagraph(string value)
